@@ -20,7 +20,11 @@ public partial class MainForm : Form {
 
     private class Sh {
         public bool ok;
-        public string text;
+        public string text = "";
+        public string Error;
+        public int code = -1;
+        public bool Ok { get { return ok; } set { ok = value; } }
+        public string Text { get { return text; } set { text = value; } }
     }
 
     private class WifiDev {
@@ -31,75 +35,6 @@ public partial class MainForm : Form {
         public string serial = "";
     }
 
-    private async Task<object> WifiConnect(Dictionary<string, object> p) {
-        List<string> ips = new List<string>();
-        string oneIp = Get(p, "ip").Trim();
-        if (!string.IsNullOrEmpty(oneIp)) ips.Add(oneIp);
-        object arr = Ps(p, "ips", null);
-        if (arr is IEnumerable) {
-            foreach (object a in (IEnumerable)arr) {
-                string s = Fmt(a).Trim();
-                if (s.Length > 0 && !ips.Contains(s)) ips.Add(s);
-            }
-        }
-        if (ips.Count == 0) return Err("请填写手机 IP（或 IP1,IP2,IP3）");
-        List<string> targets = new List<string>();
-        foreach (string ip in ips) targets.Add(Cleanup(ip));
-        try {
-          Task<WirelessDev>[] jobs = new Task<WirelessDev>[targets.Count];
-          for (int i = 0; i < targets.Count; i++) { string t = targets[i]; jobs[i] = Task.Run(() => WifiConnectOne(t)); }
-          await Task.WhenAll(jobs.Cast<Task>().ToArray());
-          List<string> addrs = new List<string>();
-          List<Dictionary<string, object>> devices = new List<Dictionary<string, object>>();
-          List<WifiDev> found = new List<WifiDev>();
-          StringBuilder lines = new StringBuilder();
-          foreach (Task<WirelessDev> jb in jobs) {
-            WirelessDev d = jb.Result;
-            if (d.ok) {
-                addrs.AddRange(d.wifiAddrs);
-                found.Add(new WifiDev{ ip = d.ip, name = d.name, connAddr = d.connAddr, pairAddr = d.pairAddr, serial = d.deviceSerial ?? "" });
-                lines.AppendLine(d.name);
-                Dictionary<string, object> dev = new Dictionary<string, object>();
-                dev.Add("ip", (object)(d.ip ?? ""));
-                dev.Add("name", (object)(d.name ?? ""));
-                devices.Add(dev);
-            } else {
-                lines.AppendLine((d.ip + ": ") + d.message);
-                Dictionary<string, object> dev = new Dictionary<string, object>();
-                dev.Add("ip", (object)(d.ip ?? ""));
-                dev.Add("name", (object)(d.name ?? ""));
-                dev.Add("error", (object)d.message);
-                devices.Add(dev);
-            }
-          }
-          try {
-            List<object> rec = new List<object>();
-            rec.Add(oneIp);
-            WriteJson(RecentFile, rec);
-          } catch { }
-          string text = lines.ToString().TrimEnd();
-          Dictionary<string, object> res = new Dictionary<string, object>();
-          if (addrs.Count > 0) {
-            res.Add("ok", (object)true);
-            res.Add("text", (object)(text + "\r\n\r\n已连接 " + addrs.Count + " 台设备"));
-            res.Add("ip", (object)addrs[0]);
-            res.Add("ips", (object)addrs);
-            res.Add("name", (object)found[0].name);
-            res.Add("devices", (object)devices);
-            res.Add("found", (object)found);
-          } else {
-            res.Add("ok", (object)false);
-            res.Add("text", (object)((targets.Count > 1 ? "全部失败" : "失败") + "：\r\n\r\n" + text));
-            res.Add("error", (object)(targets.Count > 1 ? "全部失败" : "连接失败"));
-            res.Add("ip", (object)targets[0]);
-            res.Add("ips", (object)targets);
-            res.Add("devices", (object)devices);
-          }
-          return res;
-        } catch (Exception e) {
-            return Err("执行出错：" + e.Message);
-        }
-    }
 
     private object ReadJson(string file) {
         try {
@@ -122,7 +57,7 @@ public partial class MainForm : Form {
         try { Directory.CreateDirectory(DataDir); File.WriteAllText(file, Json.Serialize(obj), Encoding.UTF8); } catch { }
     }
 
-    private async Task<List<int>> ListDisplayIds(string id) {
+    private async Task<List<int>> ListDisplayIds2(string id) {
         List<int> ids = new List<int>();
         var r = await Adb("-s " + id + " shell dumpsys display");
         foreach (string raw in r.text.Split('\n')) {
@@ -332,9 +267,6 @@ public partial class MainForm : Form {
         return new Dictionary<string, object>{{"ok", true}, {"pkg", ""}, {"label", ""}, {"apps", apps}, {"virtual", new List<object>() }, {"dumpspecs", new List<object>()}, {"currentDisplay", current}, {"supportedVirtualDisplaySystems", new List<object>() }};
     }
 
-    private async Task<string> ResolveActivity(string id, string pkg) {
-        return "";
-    }
 
     private Dictionary<string, string> LoadAppsCache() {
         Dictionary<string, string> d = new Dictionary<string, string>();
@@ -361,7 +293,7 @@ public partial class MainForm : Form {
         return new Dictionary<string, object>{{"ok", (object)err0(a)}, {"message", (object)("正在启动 " + app)}, {"detail", (object)a}};
     }
 
-    private async Task<int> CurrentVirtualDisplay(string id) {
+    private async Task<int> CurrentVirtualDisplay2(string id) {
         var r = await Adb((id.EndsWith(":5555") ? "-s " + id + " " : "") + "shell getprop ro.vimi.displayid");
         int n;
         return int.TryParse((r.text ?? "").Trim(), out n) ? n : 0;
@@ -374,11 +306,11 @@ public partial class MainForm : Form {
 
     private static int IconRank(string f) {
         string lower = f.ToLowerInvariant();
-        if (lower.Contains("xxhdpi")) return 1;
+        if (lower.Contains("xxxhdpi")) return 5;
+        else if (lower.Contains("xxhdpi")) return 1;
         else if (lower.Contains("xhdpi")) return 2;
         else if (lower.Contains("hdpi")) return 3;
         else if (lower.Contains("mdpi")) return 4;
-        else if (lower.Contains("xxxhdpi")) return 5;
         else if (lower.Contains("drawable")) return 6;
         else return 7;
     }
@@ -412,34 +344,6 @@ public partial class MainForm : Form {
         };
     }
 
-    private async Task<object> CheckUpdate() {
-        try {
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(UpdateReleaseApi);
-            req.Timeout = 8000;
-            req.ReadWriteTimeout = 8000;
-            req.Accept = "application/vnd.github+json";
-            req.UserAgent = "WaydroidTap/" + AppVersion;
-            string url;
-            using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
-            using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) {
-                Dictionary<string, object> obj = Json.DeserializeObject(sr.ReadToEnd()) as Dictionary<string, object>;
-                url = Ps(obj, "html_url", "");
-            }
-            if (url.Length == 0)
-                return new Dictionary<string, object> { { "ok", false } };
-            string htmlUrl = url;
-            bool hasNew = CompareVersions(AppVersion, ExtractTag(htmlUrl)) < 0;
-            return new Dictionary<string, object> {
-                { "ok", true },
-                { "latest", ExtractTag(htmlUrl) },
-                { "url", htmlUrl },
-                { "hasUpdate", hasNew }
-            };
-        } catch (Exception ex) {
-            Log("版本检查失败：" + ex.Message);
-            return new Dictionary<string, object> { { "ok", false }, { "error", "联网失败：" + ex.Message } };
-        }
-    }
 
     /// <summary>打赏二维码图：存到桌面。</summary>
     private object SaveRewardQr() {
@@ -463,7 +367,7 @@ public partial class MainForm : Form {
         await Init();
     }
 
-    private async Task Init() {
+    private async Task Init2() {
         Directory.CreateDirectory(DataDir);
         try {
             CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, DataDir, null);
@@ -480,7 +384,7 @@ public partial class MainForm : Form {
         }
     }
 
-    private async void OnMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e) {
+    private async void OnMessage2(object sender, CoreWebView2WebMessageReceivedEventArgs e) {
         string json;
         try {
             json = e.WebMessageAsJson;

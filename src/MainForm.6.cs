@@ -107,7 +107,7 @@ public partial class MainForm : Form {
                     return new Dictionary<string,object>{{"ok",true},{"displayId",disp},{"created",false}};
             }
         }
-        var r = await LaunchWindow(new Dictionary<string, object> {
+        var r = await Start(new Dictionary<string, object> {
             {"id", id}, {"size", size}, {"app", pkg}, {"bitrate", "12M"}
         });
         var d = r as Dictionary<string, object>;

@@ -89,7 +89,7 @@ public partial class MainForm : Form
             {
                 // The query value and the local code compared below are both the literal 2, so
                 // they must be changed together.
-                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://updates.example/update.json?v=" + 2);
+                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(UpdateUrl + "?v=" + 2);
                 req.Timeout = 8000; req.ReadWriteTimeout = 8000;
                 req.Proxy = null; req.UserAgent = "shuiyue/0.1.1";
                 using (var resp = (System.Net.HttpWebResponse)req.GetResponse())

@@ -16,7 +16,8 @@ using Microsoft.Web.WebView2.Core;
 public partial class MainForm : Form {
     public const string AppVersion = "0.1.1";
     public const int AppVersionCode = 2;
-    const string UpdateUrl = "https://updates.example/update.json";
+    // SCREENZOOM_UPDATE_URL points the update check elsewhere, such as a server on this machine.
+    static readonly string UpdateUrl = Environment.GetEnvironmentVariable("SCREENZOOM_UPDATE_URL") ?? "https://updates.example/update.json";
     WebView2 wv;
     string engineDir, scrcpyExe, adbExe;
     /// <summary>
@@ -253,7 +254,7 @@ public partial class MainForm : Form {
             // 窗口
             case "windows_list": return await ListWindows();
             case "windows_close": return await CloseWindows();
-            case "restore": return await Restore(p);
+            case "restore": return await RestoreResolution(p);
             case "power_turn_off":
                 // Sleep is refused while the page reports a mirror as busy, unless force is "1".
                 if (Ps(p, "force") != "1" && Ps(p, "busy") == "1") return new Dictionary<string, object>(){{ "ok", false }, { "text", "有投屏正开着——关屏只会息屏，投屏还在进程里照样会卡（电脑死机也是同一个原因）。要真关掉。再点按钮，或用「⏹ 结束投屏」。" }};
@@ -290,10 +291,26 @@ public partial class MainForm : Form {
                 return (object)results;
             }
             case "wifi_disconnect": return await Adb(Get(p, "id"), "disconnect", Get(p, "id"));
-            case "reconnect_last": return await ReconnectLast();
+            case "reconnect_last": return await ReconnectLastWifi();
             case "orient_set": return await Adb(Get(p, "id"), "shell", "settings", "put", "system", "user_rotation", Get(p, "rotation"));
             case "wifi_forget": return WifiForget(p);
             case "wifi_disconnect_one": return await WifiDisconnect(p);
+            case "res_apply": return await ApplyResolution(p);
+            case "displays_list": return await ListDisplays(p);
+            case "displays_remove": return await ListRemove(p);
+            case "vd_create": return await VirtualDisplays(p);
+            case "vd_cleanup": return await CleanupVirtualDisplays(p);
+            case "vd_templates": return VdTemplates();
+            case "vd_template_save": return VdTemplateSave(p);
+            case "vd_template_delete": return VdTemplateDelete(p);
+            case "win_create": return await WinCreate(engineDir, p);
+            case "apps_list": return await ListApps(p);
+            case "app_icon": return await GetAppIcon(p);
+            case "wifi_connect": return await WifiConnect(p);
+            case "check_update": return await CheckUpdate();
+            case "about": return About();
+            case "open_url": return OpenUrl(p);
+            case "reward_qr_save": return SaveRewardQr();
             default: return new Dictionary<string, object>() { { "error", "未知动作: " + action } };
         }
     }
@@ -304,6 +321,11 @@ public partial class MainForm : Form {
         var a = new List<string> { "-s", id }; a.AddRange(args);
         return await Run(adbExe, a);
     }
+
+    /// <summary>
+    /// One string is a whole adb argument line, "-s SERIAL shell …" included.
+    /// </summary>
+    Task<Sh> Adb(string line) { return Run(adbExe, line); }
 
     /// 读一条设置 / 跑一条可能很大量输出的命令，要原始字节
     async Task<byte[]> AdbRaw(string id, params string[] args) {
@@ -329,8 +351,15 @@ public partial class MainForm : Form {
     }
 
     static Task<Sh> Run(string exe, IEnumerable<string> args, int ms = 15000) {
+        return Run(exe, string.Join(" ", args.Select(EscapeArg)), ms);
+    }
+
+    /// <summary>
+    /// The same with the arguments as one ready command line, as the one-string Adb passes them.
+    /// </summary>
+    static Task<Sh> Run(string exe, string argLine, int ms = 15000) {
         return Task.Run(() => {
-            var psi = new ProcessStartInfo(exe, string.Join(" ", args.Select(EscapeArg)))
+            var psi = new ProcessStartInfo(exe, argLine)
                         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8, CreateNoWindow = true };
             try {
                 using (var p = Process.Start(psi)) {
@@ -338,7 +367,7 @@ public partial class MainForm : Form {
                     // As in RunRaw, both streams are read to the end before the timeout starts.
                     if (!p.WaitForExit(ms)) { try { p.Kill(); } catch { } return new Sh { Ok = false, Error = "超时" }; }
                     // Ok means exit code 0. Text is trimmed, and Error can be null.
-                    return new Sh { Ok = p.ExitCode == 0, Text = (o ?? "").Trim(), Error = e == null ? null : e.Trim() };
+                    return new Sh { Ok = p.ExitCode == 0, code = p.ExitCode, Text = (o ?? "").Trim(), Error = e == null ? null : e.Trim() };
                 }
             } catch (Exception ex) { return new Sh { Ok = false, Error = ex.Message }; }
         });
@@ -360,7 +389,7 @@ public partial class MainForm : Form {
     static int RotVal(string t) { var m = Regex.Match(t ?? "", @"mCurrentOrientation=(\d)"); int v; return m.Success && int.TryParse(m.Groups[1].Value, out v) ? v : 0; }
 
     /* ---- 扫描 ---- */
-    async Task<object> Scan() {
+    async Task<object> Scan2() {
         var r = await Run(adbExe, new[] { "devices", "-l" });
         if (!r.Ok) return Err(r.Error ?? "adb failed");
         var list = new List<object>();
@@ -387,65 +416,6 @@ public partial class MainForm : Form {
     static string RegexVal(string s, string pat) { var m = Regex.Match(s, pat); return m.Success ? m.Groups[1].Value : null; }
     static string Clean(string s) { return (s ?? "").Trim(); }
 
-    /* 一次 shell 顺带把 wm size / wm density / 方向 / 分辨率 全拿回来 */
-    async Task<Dictionary<string,object>> ReadWm(string id) {
-        bool incUi = false;
-        // The echo markers separate the three outputs in one shell round trip.
-        var r = await Adb(id, "shell", "echo ZSPHS; wm size; echo ZSPHD; wm density; echo ZSPHO; dumpsys window displays | grep mCurrentOrientation | head -1");
-        if (!r.Ok) return Err(r.Error ?? "shell 失败");
-        var t = r.Text ?? "";
-        var deflt = Regex.Match(t, @"Physical size:\s*(\d+)\s*x\s*(\d+)").Groups;
-        var ov = Regex.Match(t, @"Override size:\s*(\d+)\s*x\s*(\d+)");
-        // The override width wins over the physical width. 1440 is used when neither can be
-        // parsed, and the density falls back to 420 the same way.
-        int cur = ov.Success ? Convert.ToInt32(ov.Groups[1].Value) : (deflt[1].Success ? Convert.ToInt32(deflt[1].Value) : 1440);
-        var dd = Regex.Match(t, @"Physical density:\s*(\d+)");
-        var od = Regex.Match(t, @"Override density:\s*(\d+)");
-        int curD = od.Success ? Convert.ToInt32(od.Groups[1].Value) : (dd.Success ? Convert.ToInt32(dd.Groups[1].Value) : 420);
-        int rot = RotVal(t);
-        // 竖屏 1440×3200 时 dev_h 要 3200，否则截断
-        int dev_h = Math.Max(((cur * 16 + 8) / 9 / 20 + 4) * 20, 1600);
-        try {
-            var rr = await Run(adbExe, new[] { "-s", id, "shell", "dumpsys window displays | sed -n 1,120p" });
-            var mm = Regex.Match(rr.Text ?? "", @"cur=(\d+)x(\d+)");
-            if (!mm.Success) mm = Regex.Match(rr.Text ?? "", @"(\d{3,4})x(\d{3,4})");
-            // A reported height only raises dev_h, and only below 6000. For example, a parsed 3200
-            // replaces 2640.
-            if (mm.Success) { int h = Convert.ToInt32(mm.Groups[2].Value); if (h > dev_h && h < 6000) dev_h = h; }
-        } catch { }
-        var r2 = await Adb(id, "shell", "settings", "get", "system", "user_rotation");
-        // A user_rotation that was never set reads as "null" and counts as rotation 0.
-        if (Clean(r2.Text) == "null") rot = 0;
-        var lastR = LoadLast();
-        // Saved scale data is shown only when it belongs to this same device id.
-        if (lastR != null && Get(lastR, "id") != id) lastR = null;
-        var lastSeen = lastR != null ? Get(lastR, "lastSeen") : "";
-        var lastDesc = lastR != null ? Get(lastR, "desc") : "";
-        var moreR = LoadMore(id, incUi);
-        var osig = ParseOrientSig(incUi ? OrientDumpAll(id) : OrientDump(id, -1));
-        Dictionary<string,object> pv = null;
-        string sdv = RegexVal(t, @"Physical density:\s*(\\d+)") ?? "420";
-        try { int dd0 = Convert.ToInt32(sdv); if (!incUi) pv = ReadActiveWindowBg(id); } catch { }
-        return new Dictionary<string, object>() {
-            { "width", cur }, { "height", dev_h }, { "defaultWidth", deflt[1].Success ? Convert.ToInt32(deflt[1].Value) : 1440 }, { "defaultHeight", deflt[2].Success ? Convert.ToInt32(deflt[2].Value) : 3200 },
-            { "density", curD }, { "defaultDensity", dd.Success ? Convert.ToInt32(dd.Groups[1].Value) : 420 },
-            { "rotation", rot }, { "rotOff", string.IsNullOrEmpty(Clean(r2.Text)) || Clean(r2.Text)=="null" || Clean(r2.Text)=="0" }, { "batchSec", _batch.Sec.ToString() },
-            { "orientStable", osig }, { "orientRaw1", osig },
-            { "size", cur + "x" + dev_h },
-            { "lastScale", lastSeen },
-            { "lastId", lastR != null ? Get(lastR, "id") : "" },
-            { "last", lastSeen },
-            { "lastDesc", lastDesc },
-            { "moreHistory", moreR },
-            { "ui", "" },  // 原料级管线不再做整页 UI 裁剪，保留字段避免前端崩
-            { "uiBase64", "" }, { "uiOrientation", -1 },
-            { "bgOrient", pv ?? new Dictionary<string,object>() }, { "bgOrientation", rot },
-            { "seedOrientation", rot },
-            { "r2raw", Clean(r2.Text) }, { "lastOrient", null },
-            { "orientSrc", osig.Get("source") },
-        };
-    }
-
     object LaunchMirror(Dictionary<string, object> p) {
         // The defaults are 12M bitrate and 60 fps. Fullscreen is added only for "1".
         var a = new List<string> { "-s", Ps(p, "id",""), "--video-bit-rate="+Ps(p,"bitrate","12M"), "--max-fps="+Ps(p,"fps","60"), "--keyboard=uhid" };
@@ -462,7 +432,7 @@ public partial class MainForm : Form {
         // The kernel reply must hold response.cmd, or nothing is spawned.
         if (resp == null || resp.ContainsKey("cmd") == false) return Err("内核没返回 cmd: " + (b.Text ?? "空"));
         var fs = logic.FriendlyScale(p); if (fs != null && !fs.Ok) return Err(fs.Reason ?? "");
-        return Spawn((List<string>)resp["cmd"]);
+        return Spawn(((object[])resp["cmd"]).Cast<string>().ToList());
     }
 
     /// —— 虚拟屏无感投放核心 ——
@@ -613,7 +583,7 @@ public partial class MainForm : Form {
         return new Dictionary<string, object>() { { "ok", had }, { "text", had ? "已忘记 " + addr : "常用地址里没有这条" } };
     }
 
-    async Task<object> WifiDisconnect(Dictionary<string, object> p) {
+    async Task<object> WifiDisconnect2(Dictionary<string, object> p) {
         // The address is dropped from the book and from the last-device record whatever the
         // disconnect returns.
         var r = await Run(adbExe, new[] { "disconnect", Ps(p, "addr").Trim() });
@@ -632,11 +602,10 @@ public partial class MainForm : Form {
         return c;
     }
 
-    async Task<object> WifiDiscover() { return new Dictionary<string, object>() { { "ok", true }, { "pairs", new List<List<string>>() }, { "connects", new List<string>() }, { "text", "移除: 全部走 adb + 扫 mDNS，不依赖 pywifi" } }; }
 
     /* 探测一个已知地址：
        直接 adb connect 一次，连上了就按地址查出记住的机型名，没连上附一句排障提示。 */
-    async Task<Dictionary<string,object>> ProbeKnown(string addr, Dictionary<string,string> names) {
+    async Task<Dictionary<string,object>> ProbeKnown2(string addr, Dictionary<string,string> names) {
         // Each probe is limited to 6 s.
         var s = await Run(adbExe, new[] { "connect", addr }, 6000);
         var txt = ((s.Text ?? "") + " " + (s.Error ?? "")).Trim();
@@ -660,7 +629,7 @@ public partial class MainForm : Form {
     }
 
     /// adb kill-server 再 start-server：清掉服务端残留的坏上下文，否则设备明明在也看不见
-    async Task<object> RestartAdb() {
+    async Task<object> RestartAdb2() {
         // Failures are ignored, and ok is always returned, so the user can just retry.
         try { await Run(adbExe, new[] { "kill-server" }, 8000); } catch { }
         try { await Run(adbExe, new[] { "start-server" }, 12000); } catch { }

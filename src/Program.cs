@@ -206,3 +206,9 @@ public partial class MainForm : Form
         return result;
     }
 }
+
+static class Program
+{
+    [STAThread]
+    static void Main() { Application.Run(new MainForm()); }
+}
