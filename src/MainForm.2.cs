@@ -23,8 +23,8 @@ public partial class MainForm : Form {
         public string text = "";
         public string Error;
         public int code = -1;
-        public bool Ok { get { return ok; } set { ok = value; } }
-        public string Text { get { return text; } set { text = value; } }
+        [ScriptIgnore] public bool Ok { get { return ok; } set { ok = value; } }
+        [ScriptIgnore] public string Text { get { return text; } set { text = value; } }
     }
 
     private class WifiDev {
