@@ -37,7 +37,7 @@ def wm_set(adb, dev, size, density, batchsec):
 def launch(data):
     try:
         with open(os.path.join(data, "last-scale.json"), encoding="utf-8-sig") as f:
-            target = json.load(f).get("target") or ""
+            target = (json.load(f).get("target") or "").strip()
     except (OSError, ValueError):
         target = ""
     if not target:
