@@ -47,13 +47,18 @@ public sealed class App : IDisposable
         updates = Start("python3", "-m http.server " + updatePort + " --bind 127.0.0.1 --directory " + UpdateDir, env);
         app = Start("mono", Path.Combine(Root, "bin", "Debug", "net48", "ScreenZoom.exe"), env);
         for (int i = 0; i < 600 && !Served(); i++) Thread.Sleep(100);
+        if (!Served()) throw new InvalidOperationException("the program did not show its page:\n" + log);
     }
 
-    static Process Start(string exe, string args, Dictionary<string, string> env)
+    readonly StringBuilder log = new StringBuilder();
+
+    Process Start(string exe, string args, Dictionary<string, string> env)
     {
         var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
         var p = Process.Start(psi);
+        p.OutputDataReceived += (o, e) => { lock (log) log.AppendLine(e.Data); };
+        p.ErrorDataReceived += (o, e) => { lock (log) log.AppendLine(e.Data); };
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
         return p;

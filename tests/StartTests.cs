@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -17,9 +18,11 @@ public class StartTests
         string ui = File.ReadAllText(Path.Combine(app.DataDir, "ui.html"));
         Assert.Contains("chrome.webview.postMessage", ui);
         Assert.EndsWith(ui, app.Page());
-        var update = app.Sent().Where(s => (string)s["type"] == "message")
-            .Select(s => (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject((string)s["data"]))
-            .First(m => (string)m["cb"] == "update");
+        Dictionary<string, object> update = null;
+        for (int i = 0; i < 100 && update == null; i++, Thread.Sleep(100))
+            update = app.Sent().Where(s => (string)s["type"] == "message")
+                .Select(s => (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject((string)s["data"]))
+                .FirstOrDefault(m => (string)m["cb"] == "update");
         Assert.Equal(true, ((Dictionary<string, object>)update["result"])["hasUpdate"]);
 
         var scan = app.PostD("rescan");
