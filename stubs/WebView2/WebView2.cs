@@ -94,7 +94,7 @@ if(x.type=='navigate')location.reload();else if(x.type=='script')eval(x.data);el
                 var bytes = Encoding.UTF8.GetBytes(body);
                 c.Response.ContentType = type;
                 c.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            } catch (Exception) { c.Response.StatusCode = 500; }
+            } catch (Exception) { try { c.Response.StatusCode = 500; } catch (Exception) { } }
             try { c.Response.Close(); } catch (Exception) { }
         }
 
