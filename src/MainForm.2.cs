@@ -141,7 +141,7 @@ public partial class MainForm : Form {
         string id = RequireDevice(p);
         if (id == null) return Err("请先选设备");
         string pkg, label;
-        if (!Regex.IsMatch(id, @"\s") || id.EndsWith(":5555")) {
+        if (Regex.IsMatch(id, @"\s") || id.EndsWith(":5555")) {
             string sub = id.EndsWith(":5555") ? " -s " + id : "";
             string target = pkg = label = null;
             if (p.ContainsKey("pkg") && p["pkg"] != null) target = ((string)p["pkg"]).Trim();
@@ -166,14 +166,14 @@ public partial class MainForm : Form {
                             if (!line.StartsWith("package:")) continue;
                             string c = line.Substring(8);
                             bool match;
-                            try { match = Regex.IsMatch(label, "(" + c + ")", RegexOptions.IgnoreCase); } catch { match = c.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0; }
+                            try { match = Regex.IsMatch(c, "(" + label + ")", RegexOptions.IgnoreCase); } catch { match = c.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0; }
                             if (match) { pkg = c; break; }
                         }
                         if (string.IsNullOrEmpty(pkg)) {
                             string pat = label.Replace("\\", "\\\\").Replace(".", "\\.").Replace("*", ".*").Replace("?", ".").Replace("[", "\\[").Replace("(", "\\(").Replace(")", "\\)").Replace("|", "\\|").Replace("^", "\\^").Replace("+", "\\+").Replace("{", "\\{").Replace("}", "\\}").Replace("'", "").Replace("\"", "");
                             Sh g = await Adb(sub + " shell \"cmd package list packages -3 | grep -Ei 'package:(" + pat + ")'\"");
                             string first = g.text.Split('\n').Select(delegate(string l){ return l.Trim(); }).Where(delegate(string l){ return l.StartsWith("package:"); }).Select(delegate(string l){ return l.Substring(8); }).FirstOrDefault();
-                            if (!string.IsNullOrEmpty(first)) pkg = first; else { Sh d = await Adb(sub + " shell dumpsys package packages"); foreach (string l in (d.text ?? "").Split('\n')) { string line = l.Trim(); if (!line.StartsWith("Package [")) continue; bool match; try { match = Regex.IsMatch(line, "(" + line + ")", RegexOptions.IgnoreCase); } catch { match = line.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0; } if (match) { pkg = line; break; } } }
+                            if (!string.IsNullOrEmpty(first)) pkg = first; else { Sh d = await Adb(sub + " shell dumpsys package packages"); foreach (string l in (d.text ?? "").Split('\n')) { string line = l.Trim(); if (!line.StartsWith("Package [")) continue; bool match; try { match = Regex.IsMatch(line, "(" + label + ")", RegexOptions.IgnoreCase); } catch { match = line.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0; } if (match) { pkg = Regex.Match(line, @"\[(.+?)\]").Groups[1].Value; break; } } }
                         }
                         if (string.IsNullOrEmpty(pkg)) pkg = label;
                     }
@@ -215,7 +215,7 @@ public partial class MainForm : Form {
                 if (!line.StartsWith("package:") && !line.StartsWith("Package [")) continue;
                 string c = line.Substring(8); string pk = line.Substring(8);
                 if (!string.IsNullOrEmpty(filter)) {
-                    bool match; try { match = Regex.IsMatch(pk, "(" + c + ")", RegexOptions.IgnoreCase); } catch { match = pk.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0; }
+                    bool match; try { match = Regex.IsMatch(pk, "(" + filter + ")", RegexOptions.IgnoreCase); } catch { match = pk.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0; }
                     if (!match) continue;
                 }
                 raw.Add(new KeyValuePair<string, string>(c, pk));
@@ -242,7 +242,7 @@ public partial class MainForm : Form {
             string appPkg = dumpspec.Value;
             string appLabel = dumpspec.Key;
             if (string.IsNullOrEmpty(appPkg) || string.IsNullOrEmpty(appLabel)) continue;
-            if (cache2.ContainsKey(appLabel) && cache2[appLabel] == appPkg) continue;
+            if (appLabel != appPkg) continue;
             if (unresolved.Contains(appPkg)) continue;
             string realLabel = await ResolveActivity(id, appPkg);
             if (string.IsNullOrEmpty(realLabel)) {
@@ -264,7 +264,7 @@ public partial class MainForm : Form {
             apps.Add(entry);
         }
         int current = await CurrentVirtualDisplay(id);
-        return new Dictionary<string, object>{{"ok", true}, {"pkg", ""}, {"label", ""}, {"apps", apps}, {"virtual", new List<object>() }, {"dumpspecs", new List<object>()}, {"currentDisplay", current}, {"supportedVirtualDisplaySystems", new List<object>() }};
+        return new Dictionary<string, object>{{"ok", true}, {"pkg", ""}, {"label", ""}, {"apps", apps}, {"virtual", new List<object>() }, {"dumpspecs", dumpspecs}, {"currentDisplay", current}, {"supportedVirtualDisplaySystems", new List<object>() }};
     }
 
 
@@ -289,7 +289,7 @@ public partial class MainForm : Form {
         string id = RequireDevice(p), pkg = Ps(p, "pkg", ""), app = Ps(p, "app", ""), displayRaw = Ps(p, "virtualDisplayId", "").Trim();
         int virtualDisplayId = displayRaw.Length == 0 ? -1 : Num(displayRaw) ?? int.MinValue;
         if (id == null) return Err("请先选设备");
-        var a = await Adb((id.EndsWith(":5555") ? "-s " + id + " " : "") + "shell cmd connectivity network-stack-version");
+        var a = await Adb((id.EndsWith(":5555") ? "-s " + id + " " : "") + "shell am start" + (virtualDisplayId >= 0 ? " --display " + virtualDisplayId : "") + " " + pkg);
         return new Dictionary<string, object>{{"ok", (object)err0(a)}, {"message", (object)("正在启动 " + app)}, {"detail", (object)a}};
     }
 

@@ -104,7 +104,8 @@ public partial class MainForm : Form
             Log("检查更新失败：" + ex.Message);
             return new System.Collections.Generic.Dictionary<string, object>{{"ok", false}, {"error", "连不上更新服务器（" + ex.Message + "）"}, {"local", AppVersion}};
         }
-        object parsed = MainForm.Json.DeserializeObject(zh);
+        object parsed;
+        try { parsed = MainForm.Json.DeserializeObject(zh); } catch (ArgumentException) { parsed = null; }
         var o = parsed as System.Collections.Generic.Dictionary<string, object>;
         if (o == null)
         {

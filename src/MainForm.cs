@@ -197,8 +197,8 @@ public partial class MainForm : Form {
         foreach (var r in roots) {
             if (string.IsNullOrEmpty(r) || !Directory.Exists(r)) continue;
             // The newest folder is the last one in name order. For example, "scrcpy-v2.4" beats
-            // "scrcpy-v2.3", but "scrcpy-v2.10" sorts before "scrcpy-v2.9".
-            foreach (var d in Directory.GetDirectories(r).Where(d => Path.GetFileName(d).IndexOf("scrcpy", StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(d => d))
+            // "scrcpy-v2.3", and numbers compare by value, so "scrcpy-v2.10" beats "scrcpy-v2.9".
+            foreach (var d in Directory.GetDirectories(r).Where(d => Path.GetFileName(d).IndexOf("scrcpy", StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(d => Regex.Replace(d, @"\d+", m => m.Value.PadLeft(10, '0'))))
                 if (File.Exists(Path.Combine(d, "scrcpy.exe"))) found.Add(d);
         }
         return found.Count > 0 ? found[found.Count - 1] : null;
@@ -340,10 +340,10 @@ public partial class MainForm : Form {
         try {
             using (var p = Process.Start(psi)) {
                 using (var ms2 = new MemoryStream()) {
-                    p.StandardOutput.BaseStream.CopyTo(ms2);
-                    // Output is read to the end before waiting, so the timeout only counts once
-                    // the process has closed stdout.
+                    var copy = p.StandardOutput.BaseStream.CopyToAsync(ms2); p.StandardError.ReadToEndAsync();
+                    // Both streams are drained while the timeout runs.
                     if (!p.WaitForExit(ms)) { try { p.Kill(); } catch { } return null; }
+                    copy.Wait();
                     return ms2.ToArray();
                 }
             }
@@ -363,9 +363,10 @@ public partial class MainForm : Form {
                         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8, CreateNoWindow = true };
             try {
                 using (var p = Process.Start(psi)) {
-                    var o = p.StandardOutput.ReadToEnd(); var e = p.StandardError.ReadToEnd();
-                    // As in RunRaw, both streams are read to the end before the timeout starts.
+                    var ot = p.StandardOutput.ReadToEndAsync(); var et = p.StandardError.ReadToEndAsync();
+                    // As in RunRaw, both streams are drained while the timeout runs.
                     if (!p.WaitForExit(ms)) { try { p.Kill(); } catch { } return new Sh { Ok = false, Error = "超时" }; }
+                    var o = ot.Result; var e = et.Result;
                     // Ok means exit code 0. Text is trimmed, and Error can be null.
                     return new Sh { Ok = p.ExitCode == 0, code = p.ExitCode, Text = (o ?? "").Trim(), Error = e == null ? null : e.Trim() };
                 }
@@ -497,7 +498,7 @@ public partial class MainForm : Form {
         int n = 0;
         // Every process named scrcpy on the machine is killed, not only the ones started here.
         // Each gets up to 3 s to exit, and only kills that don't throw are counted.
-        foreach (var p in Process.GetProcessesByName("scrcpy")) { try { p.Kill(); p.WaitForExit(3000); n++; } catch { } }
+        foreach (var p in Process.GetProcessesByName("scrcpy")) using (p) { try { p.Kill(); p.WaitForExit(3000); n++; } catch { } }
         return new Dictionary<string, object>() { { "ok", true }, { "closed", n } };
     }
 
@@ -526,7 +527,7 @@ public partial class MainForm : Form {
         // These steps run only when an IP is known: set the port, restart adbd, kill the local
         // server, then wait 1.5 s before connecting.
         if (ipo != null) { await Run(adbExe, new[] { "-s", Ps(p, "id"), "shell", "setprop", "service.adb.tcp.port", port }); await Run(adbExe, new[] { "-s", Ps(p, "id"), "shell", "svc", "adb", "restart" }); await Run(adbExe, new[] { "kill-server" }); await Task.Delay(1500); }
-        var ep = !string.IsNullOrEmpty(Ps(p, "ip")) && Ps(p, "port").Contains(":") ? Ps(p, "ip") : (ipo != null ? ipo + ":" + port : null);
+        var ep = !string.IsNullOrEmpty(Ps(p, "ip")) && Ps(p, "ip").Contains(":") ? Ps(p, "ip") : (ipo != null ? ipo + ":" + port : null);
         if (ep == null) return new Dictionary<string, object>() { { "ok", false }, { "error", "没拿到手机 IP" } };
         var c = await Run(adbExe, new[] { "connect", ep }, 25000);
         var s = c.Text ?? "";
@@ -556,7 +557,7 @@ public partial class MainForm : Form {
                 if (!string.IsNullOrEmpty(a2) && a2.Contains(":") && !list.Contains(a2)) list.Add(a2); }
         // 旧版只记 ip:port 两项，无缝接上
         var o2 = ReadJson(LegacyWifiFile) as Dictionary<string, object>;
-        if (o2 != null) {
+        if (o2 != null && o == null) {
             var ip = Convert.ToString(o2["ip"]) ?? ""; var port = Convert.ToString(o2["port"]) ?? "";
             if (ip.Length > 0) { var a3 = port.Length > 0 ? ip + ":" + port : ip; if (!list.Contains(a3)) list.Add(a3); }
         }

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 [Collection("app")]
@@ -74,6 +76,10 @@ public class WirelessTests
         Assert.Equal(true, app.PostD("wifi_to_wired", "id", "STUB0001")["ok"]);
         Assert.Null(app.State()["tcp_port"]);
         Assert.Empty(Connected(app.State()));
+
+        app.Device();
+        app.Post("wifi_to_wireless", "id", "STUB0001", "ip", "127.0.0.2:5555");
+        Assert.Equal(new object[] { "127.0.0.2:5555" }, Connected(app.State()));
     }
 
     [Fact]
@@ -111,6 +117,13 @@ public class WirelessTests
         app.Device("{\"paired\": true}");
         app.Forget("wifi-addresses.json");
         app.Post("wifi_connect", "ip", "127.0.0.2", "port", "37001");
+        using (var stall = Process.Start("flock", "-o " + app.DeviceState + ".lock sleep 60")) {
+            Thread.Sleep(1000);
+            var clock = Stopwatch.StartNew();
+            Assert.Equal(false, app.PostD("wifi_disconnect_one", "addr", "127.0.0.2:37001")["ok"]);
+            Assert.InRange(clock.Elapsed.TotalSeconds, 9, 30);
+            stall.Kill();
+        }
         Assert.Equal("disconnected 127.0.0.2:37001", app.PostD("wifi_disconnect_one", "addr", "127.0.0.2:37001")["text"]);
         Assert.Empty(Connected(app.State()));
 
