@@ -57,7 +57,7 @@ public partial class MainForm : Form {
         try { Directory.CreateDirectory(DataDir); File.WriteAllText(file, Json.Serialize(obj), Encoding.UTF8); } catch { }
     }
 
-    private async Task<List<int>> ListDisplayIds2(string id) {
+    private async Task<List<int>> ListDisplayIdsWithMain(string id) {
         List<int> ids = new List<int>();
         var r = await Adb("-s " + id + " shell dumpsys display");
         foreach (string raw in r.text.Split('\n')) {
@@ -293,7 +293,7 @@ public partial class MainForm : Form {
         return new Dictionary<string, object>{{"ok", (object)err0(a)}, {"message", (object)("正在启动 " + app)}, {"detail", (object)a}};
     }
 
-    private async Task<int> CurrentVirtualDisplay2(string id) {
+    private async Task<int> CurrentVirtualDisplayFromProp(string id) {
         var r = await Adb((id.EndsWith(":5555") ? "-s " + id + " " : "") + "shell getprop ro.vimi.displayid");
         int n;
         return int.TryParse((r.text ?? "").Trim(), out n) ? n : 0;
@@ -367,7 +367,7 @@ public partial class MainForm : Form {
         await Init();
     }
 
-    private async Task Init2() {
+    private async Task InitWithIndexPage() {
         Directory.CreateDirectory(DataDir);
         try {
             CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, DataDir, null);
@@ -384,7 +384,7 @@ public partial class MainForm : Form {
         }
     }
 
-    private async void OnMessage2(object sender, CoreWebView2WebMessageReceivedEventArgs e) {
+    private async void OnPayloadMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e) {
         string json;
         try {
             json = e.WebMessageAsJson;

@@ -390,7 +390,7 @@ public partial class MainForm : Form {
     static int RotVal(string t) { var m = Regex.Match(t ?? "", @"mCurrentOrientation=(\d)"); int v; return m.Success && int.TryParse(m.Groups[1].Value, out v) ? v : 0; }
 
     /* ---- 扫描 ---- */
-    async Task<object> Scan2() {
+    async Task<object> ScanWithPaired() {
         var r = await Run(adbExe, new[] { "devices", "-l" });
         if (!r.Ok) return Err(r.Error ?? "adb failed");
         var list = new List<object>();
@@ -584,7 +584,7 @@ public partial class MainForm : Form {
         return new Dictionary<string, object>() { { "ok", had }, { "text", had ? "已忘记 " + addr : "常用地址里没有这条" } };
     }
 
-    async Task<object> WifiDisconnect2(Dictionary<string, object> p) {
+    async Task<object> WifiDisconnectAndForget(Dictionary<string, object> p) {
         // The address is dropped from the book and from the last-device record whatever the
         // disconnect returns.
         var r = await Run(adbExe, new[] { "disconnect", Ps(p, "addr").Trim() });
@@ -606,7 +606,7 @@ public partial class MainForm : Form {
 
     /* 探测一个已知地址：
        直接 adb connect 一次，连上了就按地址查出记住的机型名，没连上附一句排障提示。 */
-    async Task<Dictionary<string,object>> ProbeKnown2(string addr, Dictionary<string,string> names) {
+    async Task<Dictionary<string,object>> ProbeKnownByConnect(string addr, Dictionary<string,string> names) {
         // Each probe is limited to 6 s.
         var s = await Run(adbExe, new[] { "connect", addr }, 6000);
         var txt = ((s.Text ?? "") + " " + (s.Error ?? "")).Trim();
@@ -630,7 +630,7 @@ public partial class MainForm : Form {
     }
 
     /// adb kill-server 再 start-server：清掉服务端残留的坏上下文，否则设备明明在也看不见
-    async Task<object> RestartAdb2() {
+    async Task<object> RestartAdbQuietly() {
         // Failures are ignored, and ok is always returned, so the user can just retry.
         try { await Run(adbExe, new[] { "kill-server" }, 8000); } catch { }
         try { await Run(adbExe, new[] { "start-server" }, 12000); } catch { }
