@@ -87,11 +87,9 @@ public partial class MainForm : Form
         {
             zh = await Task.Run<string>((Func<string>)(() =>
             {
-                // The query value and the local code compared below are both the literal 2, so
-                // they must be changed together.
-                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(UpdateUrl + "?v=" + 2);
+                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(UpdateUrl + "?v=" + AppVersionCode);
                 req.Timeout = 8000; req.ReadWriteTimeout = 8000;
-                req.Proxy = null; req.UserAgent = "shuiyue/0.1.1";
+                req.Proxy = null; req.UserAgent = "shuiyue/" + AppVersion;
                 using (var resp = (System.Net.HttpWebResponse)req.GetResponse())
                 using (var reader = new System.IO.StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8))
                 {
@@ -127,8 +125,8 @@ public partial class MainForm : Form
         remote.Add("force", (forceRaw == "True" || forceRaw == "true"));
         // An update is reported only when the remote code is strictly greater, so remote 3 against
         // local 2 is true and 2 is false.
-        bool hasUpdate = remoteCode > 2;
-        Log("检查更新：本地 " + 2 + " 远端 " + remoteCode + (hasUpdate ? " → 有新版" : " → 已最新"));
-        return new System.Collections.Generic.Dictionary<string, object>{{"ok", true}, {"local", AppVersion}, {"localCode", 2}, {"hasUpdate", hasUpdate}, {"remote", remote}};
+        bool hasUpdate = remoteCode > AppVersionCode;
+        Log("检查更新：本地 " + AppVersionCode + " 远端 " + remoteCode + (hasUpdate ? " → 有新版" : " → 已最新"));
+        return new System.Collections.Generic.Dictionary<string, object>{{"ok", true}, {"local", AppVersion}, {"localCode", AppVersionCode}, {"hasUpdate", hasUpdate}, {"remote", remote}};
     }
 }

@@ -337,7 +337,7 @@ public partial class MainForm : Form {
             { "ok", true },
             { "app", "水月清影" },
             { "version", AppVersion },
-            { "versionCode", 2 },
+            { "versionCode", AppVersionCode },
             { "engine", engineDir ?? "" },
             { "license", "GPL-3.0" },
             { "dir", AppDir() }
