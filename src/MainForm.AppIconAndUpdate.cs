@@ -82,10 +82,10 @@ public partial class MainForm : Form
 
     private async Task<object> CheckUpdate()
     {
-        string zh;
+        string body;
         try
         {
-            zh = await Task.Run<string>((Func<string>)(() =>
+            body = await Task.Run(() =>
             {
                 var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(UpdateUrl + "?v=" + AppVersionCode);
                 req.Timeout = 8000; req.ReadWriteTimeout = 8000;
@@ -95,7 +95,7 @@ public partial class MainForm : Form
                 {
                     return reader.ReadToEnd();
                 }
-            }));
+            });
         }
         catch (Exception ex)
         {
@@ -103,7 +103,7 @@ public partial class MainForm : Form
             return new System.Collections.Generic.Dictionary<string, object>{{"ok", false}, {"error", "连不上更新服务器（" + ex.Message + "）"}, {"local", AppVersion}};
         }
         object parsed;
-        try { parsed = MainForm.Json.DeserializeObject(zh); } catch (ArgumentException) { parsed = null; }
+        try { parsed = MainForm.Json.DeserializeObject(body); } catch (ArgumentException) { parsed = null; }
         var o = parsed as System.Collections.Generic.Dictionary<string, object>;
         if (o == null)
         {

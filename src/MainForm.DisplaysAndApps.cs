@@ -46,10 +46,10 @@ public partial class MainForm : Form {
     private void Remember(string name) {
         List<object> list = new List<object>();
         IEnumerable cur = ReadJson(RecentFile) as IEnumerable;
-        if (cur != null) foreach (object o in cur) { object x = o; list.Add(x); }
+        if (cur != null) foreach (object o in cur) list.Add(o);
         list.Insert(0, name);
         List<object> uniq = new List<object>();
-        foreach (object o in list) { object x = o; if (!uniq.Contains(x)) uniq.Add(x); }
+        foreach (object o in list) if (!uniq.Contains(o)) uniq.Add(o);
         WriteJson(RecentFile, uniq.Take(8).ToList());
     }
 

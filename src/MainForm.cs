@@ -287,8 +287,7 @@ public partial class MainForm : Form {
                 var probeNames = LoadNames();
                 // Names are loaded once, and all probes run at the same time.
                 var tasks = addrs.Select(a => ProbeKnown(a, probeNames)).ToArray();
-                var results = await Task.WhenAll(tasks);
-                return (object)results;
+                return await Task.WhenAll(tasks);
             }
             case "wifi_disconnect": return await Adb(Get(p, "id"), "disconnect", Get(p, "id"));
             case "reconnect_last": return await ReconnectLastWifi();
@@ -654,7 +653,7 @@ public partial class MainForm : Form {
             var r = await Run(adbExe, new[] { "connect", a }, 15000);
             var txt = ((r.Text ?? "") + " " + (r.Error ?? "")).Trim();
             // The first fallback that connects becomes the new last device.
-            if (r.Ok || txt.IndexOf("connected", StringComparison.OrdinalIgnoreCase) >= 0) { SaveLastDevice(a); return txt.Length > 0 ? (object)new Dictionary<string, object>() { { "ok", true }, { "text", "已连到 " + a }, { "device", a } } : (object)new Dictionary<string, object>() { { "ok", true }, { "text", "已连上" }, { "device", a } }; }
+            if (r.Ok || txt.IndexOf("connected", StringComparison.OrdinalIgnoreCase) >= 0) { SaveLastDevice(a); return txt.Length > 0 ? new Dictionary<string, object>() { { "ok", true }, { "text", "已连到 " + a }, { "device", a } } : new Dictionary<string, object>() { { "ok", true }, { "text", "已连上" }, { "device", a } }; }
         }
         return new Dictionary<string, object>() { { "ok", false }, { "error", "Recent 里没有记录，也连不上其余地址" } };
     }
