@@ -11,7 +11,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
 public partial class MainForm : Form {
-    private async Task<object> ListRemove(Dictionary<string,object> p) {
+    private async Task<object> RemoveDisplays(Dictionary<string,object> p) {
         string id = Ps(p, "id", ""); if (id.Length == 0) return Err("先选设备");
         var ids = await ListDisplayIds(id);
         var removed = new List<object>();

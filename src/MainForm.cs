@@ -296,7 +296,7 @@ public partial class MainForm : Form {
             case "wifi_disconnect_one": return await WifiDisconnect(p);
             case "res_apply": return await ApplyResolution(p);
             case "displays_list": return await ListDisplays(p);
-            case "displays_remove": return await ListRemove(p);
+            case "displays_remove": return await RemoveDisplays(p);
             case "vd_create": return await VirtualDisplays(p);
             case "vd_cleanup": return await CleanupVirtualDisplays(p);
             case "vd_templates": return VdTemplates();
