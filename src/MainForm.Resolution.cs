@@ -132,7 +132,8 @@ public partial class MainForm : Form
     async System.Threading.Tasks.Task<object> StopMirror()
     {
         foreach (System.Diagnostics.Process prev in System.Diagnostics.Process.GetProcessesByName("scrcpy"))
-            using (prev) try { prev.CloseMainWindow(); } catch { }
+            using (prev)
+                try { prev.CloseMainWindow(); } catch { }
         // Closing windows is asynchronous, so the window list is read after a short pause.
         await System.Threading.Tasks.Task.Delay(1200);
         return await ListWindows();
